@@ -1,0 +1,47 @@
+namespace DraleTo.Classes
+{
+	using global::System;
+	using global::System.Collections.Generic;
+	using global::System.IdentityModel.Tokens.Jwt;
+	using global::System.Linq;
+	using global::System.Text;
+	using global::System.Threading.Tasks;
+	using Microsoft.AspNetCore.Mvc;
+	using Microsoft.AspNetCore.Mvc.Controllers;
+	using Microsoft.AspNetCore.Mvc.Filters;
+
+	public class ValidateJwtTokenFilter : IAsyncActionFilter
+	{
+		private readonly Dictionary<string, string> _userTokens;
+
+		public ValidateJwtTokenFilter(Dictionary<string, string> userTokens)
+		{
+			_userTokens = userTokens;
+		}
+
+		public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+		{
+			// Obtener el token JWT del header de la solicitud
+			var request = context.HttpContext.Request;
+			var authHeader = request.Headers["Authorization"].FirstOrDefault();
+			if (authHeader == null || !authHeader.StartsWith("Bearer "))
+			{
+				context.Result = new UnauthorizedObjectResult("Token JWT no encontrado.");
+				return;
+			}
+			var token = authHeader.Substring("Bearer ".Length).Trim();
+
+			// Decodificar el token JWT y obtener el ID del usuario
+			var tokenHandler = new JwtSecurityTokenHandler();
+			var jwtToken = tokenHandler.ReadJwtToken(token);
+			var userIdClaim = jwtToken.Claims.FirstOrDefault(c => c.Type == "idExterno");
+			var userId = userIdClaim?.Value;
+			if (userId == null || !_userTokens.ContainsKey(userId) || _userTokens[userId] != token)
+			{
+				context.Result = new UnauthorizedObjectResult("Sesión invalidada.");
+				return;
+			}
+			await next();
+		}
+	}
+}
