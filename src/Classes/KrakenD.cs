@@ -202,5 +202,23 @@ namespace DraleTo.Classes
 			public string action { get; set; }
 			public CallAction() { }
 		}
+
+		public class Result<T>
+		{
+			public T value { get; set; }
+			public Result(T value)
+			{
+				this.value = value;
+			}
+		}
+
+		public class ResultSingle<T>
+		{
+			public T id { get; set; }
+			public ResultSingle(T id)
+			{
+				this.id = id;
+			}
+		}
 	}
 }
