@@ -102,11 +102,13 @@ namespace DraleTo.Controllers
                 expires: DateTime.Now.AddHours(48),
                 claims: User.Claims,
                 signingCredentials: new SigningCredentials(authSigningKey, SecurityAlgorithms.HmacSha256));
+            var tokenString = new JwtSecurityTokenHandler().WriteToken(token2);
+            _userTokens[idExterno] = tokenString;
 
             return Ok(
                 new
                 {
-                    token = new JwtSecurityTokenHandler().WriteToken(token2),
+                    token = tokenString,
                     validTo = token2.ValidTo
                 });
         }
