@@ -87,9 +87,9 @@ app.MapPost("/keyValue/store", (JsonObject pedido) =>
 	claves[clave] = Texto(pedido["value"]);
 	return Valor(clave);
 });
-app.MapPost("/keyValue/create", (JsonObject pedido) => Valor(claves[Texto(pedido["key"])] = Texto(pedido["value"])));
-app.MapPut("/keyValue/update", (JsonObject pedido) =>
-	claves.ContainsKey(Texto(pedido["key"])) ? Valor(claves[Texto(pedido["key"])] = Texto(pedido["value"])) : Results.NotFound());
+IResult Guardar(JsonObject pedido) => Valor(claves[Texto(pedido["key"])] = Texto(pedido["value"]));
+app.MapPost("/keyValue/create", Guardar);
+app.MapPut("/keyValue/update", (JsonObject pedido) => claves.ContainsKey(Texto(pedido["key"])) ? Guardar(pedido) : Results.NotFound());
 app.MapGet("/keyValue/get/{key}", (string key) => claves.TryGetValue(key, out var valor) ? Valor(valor) : Results.NotFound());
 app.MapDelete("/keyValue/delete/{key}", (string key) => claves.Remove(key, out var valor) ? Valor(valor) : Results.NotFound());
 
