@@ -48,7 +48,7 @@ app.MapGet("/{tabla}/filtro/{term}", (string tabla, string term) =>
 
 app.MapGet("/{tabla}/{id}/full", (string tabla, string id) =>
 {
-	if (Filas(tabla)?.FirstOrDefault(f => Texto(f!["id"]) == id) is not { } fila) return Results.NotFound();
+	if (Fila(Filas(tabla), id) is not { } fila) return Results.NotFound();
 	var completo = fila.AsObject().ToDictionary(c => c.Key, c => (object?)c.Value);
 	foreach (var seccion in esquemas[tabla]?["secciones"]?.AsObject() ?? new JsonObject())
 		completo[seccion.Key] = Filas($"{tabla}/{seccion.Key}")?.Where(i => Texto(i!["idPadre"]) == id) ?? [];
@@ -75,7 +75,7 @@ app.MapMethods("/do/{tabla}/{seccion?}", ["POST", "PUT", "DELETE"], async (strin
 		return Valor(cuerpo);
 	}
 	if (primitiva != "DO_UPDATE" + sufijo && primitiva != "DO_DELETE" + sufijo) return Results.BadRequest(new { error = $"Primitiva desconocida: {primitiva}" });
-	if (filas.FirstOrDefault(f => Texto(f!["id"]) == Texto(cuerpo["id"])) is not { } fila) return Results.NotFound();
+	if (Fila(filas, Texto(cuerpo["id"])) is not { } fila) return Results.NotFound();
 	if (primitiva.StartsWith("DO_DELETE")) filas.Remove(fila);
 	else foreach (var campo in cuerpo) fila[campo.Key] = campo.Value?.DeepClone();
 	return Valor(fila);
@@ -113,6 +113,8 @@ app.MapPost("/acciones/{nombre}", (string nombre, HttpContext ctx) =>
 app.Run();
 
 JsonArray? Filas(string tabla) => tablas[tabla] as JsonArray;
+
+static JsonNode? Fila(JsonArray? filas, string id) => filas?.FirstOrDefault(f => Texto(f!["id"]) == id);
 
 static string Texto(JsonNode? nodo) => nodo is JsonValue valor && valor.TryGetValue(out string? texto) ? texto : nodo?.ToJsonString() ?? "";
 
