@@ -35,8 +35,8 @@ namespace DraleTo
     // This method gets called by the runtime. Use this method to add services to the container.
     public void ConfigureServices(IServiceCollection services)
     {
-      var keyValueStorage = new Dictionary<string, string>();
-      services.AddSingleton(keyValueStorage);
+      var userTokens = new Dictionary<string, string>();
+      services.AddSingleton(userTokens);
 
       services.AddScoped<ValidateJwtTokenFilter>();
 
