@@ -98,18 +98,18 @@ namespace DraleTo.Controllers
 
             var authSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_configuration["JWT:Secret"]));
 
-            var token2 = new JwtSecurityToken(
+            var newToken = new JwtSecurityToken(
                 expires: DateTime.Now.AddHours(48),
                 claims: User.Claims,
                 signingCredentials: new SigningCredentials(authSigningKey, SecurityAlgorithms.HmacSha256));
-            var tokenString = new JwtSecurityTokenHandler().WriteToken(token2);
+            var tokenString = new JwtSecurityTokenHandler().WriteToken(newToken);
             _userTokens[idExterno] = tokenString;
 
             return Ok(
                 new
                 {
                     token = tokenString,
-                    validTo = token2.ValidTo
+                    validTo = newToken.ValidTo
                 });
         }
     
