@@ -121,8 +121,8 @@ namespace DraleTo.Controllers
             var claims = new List<Claim>
             {
                 new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString()),
-                new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/userdata", user.value.id.ToString()),
-                new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", user.value.idRol.ToString()),
+                new Claim(ClaimTypes.UserData, user.value.id.ToString()),
+                new Claim(ClaimTypes.Role, user.value.idRol.ToString()),
                 new Claim("nombre", user.value.nombre.ToString()),   
                 new Claim("name", user.value.nombre.ToString()),       
                 new Claim("username", user.value.idExterno.ToString()),
