@@ -1,11 +1,11 @@
 namespace DraleTo.Classes
 {
-	using global::System;
-	using global::System.Collections.Generic;
-	using global::System.IdentityModel.Tokens.Jwt;
-	using global::System.Linq;
-	using global::System.Text;
-	using global::System.Threading.Tasks;
+	using System;
+	using System.Collections.Generic;
+	using System.IdentityModel.Tokens.Jwt;
+	using System.Linq;
+	using System.Text;
+	using System.Threading.Tasks;
 	using Microsoft.AspNetCore.Mvc;
 	using Microsoft.AspNetCore.Mvc.Controllers;
 	using Microsoft.AspNetCore.Mvc.Filters;
