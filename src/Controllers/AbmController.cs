@@ -48,8 +48,7 @@ namespace DraleTo.Controllers
     [HttpGet("getItem/{tabla}")]
     public async Task<object> GetId(string tabla)
     {
-      var KrakenDResult = new KrakenD.Result<KrakenD.ResultSingle<int>>(new KrakenD.ResultSingle<int>(0));
-      return KrakenDResult;
+      return new KrakenD.Result<KrakenD.ResultSingle<int>>(new KrakenD.ResultSingle<int>(0));
     }
 
     [HttpGet("getItem/{tabla}/{id}")]
