@@ -36,6 +36,7 @@ namespace DraleTo.Classes
 			var jwtToken = tokenHandler.ReadJwtToken(token);
 			var userIdClaim = jwtToken.Claims.FirstOrDefault(c => c.Type == "idExterno");
 			var userId = userIdClaim?.Value;
+			lock (_userTokens)
 			if (userId == null || !_userTokens.ContainsKey(userId) || _userTokens[userId] != token)
 			{
 				context.Result = new UnauthorizedObjectResult("Sesión invalidada.");

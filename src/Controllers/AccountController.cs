@@ -50,6 +50,7 @@ namespace DraleTo.Controllers
                 signingCredentials: new SigningCredentials(authSigningKey, SecurityAlgorithms.HmacSha256));
             var tokenString = new JwtSecurityTokenHandler().WriteToken(token);
 
+            lock (_userTokens)
             if (_userTokens.ContainsKey(model.usuario))
             {
                  _userTokens[model.usuario] = tokenString;
@@ -91,6 +92,7 @@ namespace DraleTo.Controllers
             //Obtener idExterno
             var idExterno = jsonToken.Claims.FirstOrDefault(c => c.Type == "idExterno")?.Value;
 
+            lock (_userTokens)
             if (_userTokens.ContainsKey(idExterno) && _userTokens[idExterno] != tokenWithoutBearer)
             {
                 return Unauthorized("Sesión invalidada.");
@@ -103,7 +105,7 @@ namespace DraleTo.Controllers
                 claims: User.Claims,
                 signingCredentials: new SigningCredentials(authSigningKey, SecurityAlgorithms.HmacSha256));
             var tokenString = new JwtSecurityTokenHandler().WriteToken(newToken);
-            _userTokens[idExterno] = tokenString;
+            lock (_userTokens) _userTokens[idExterno] = tokenString;
 
             return Ok(
                 new
