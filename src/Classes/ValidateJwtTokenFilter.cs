@@ -33,8 +33,9 @@ namespace DraleTo.Classes
 
 			// Decodificar el token JWT y obtener el ID del usuario
 			var tokenHandler = new JwtSecurityTokenHandler();
-			var jwtToken = tokenHandler.ReadJwtToken(token);
-			var userIdClaim = jwtToken.Claims.FirstOrDefault(c => c.Type == "idExterno");
+			JwtSecurityToken jwtToken = null;
+			try { jwtToken = tokenHandler.ReadJwtToken(token); } catch (ArgumentException) { } // token mal formado: sin usuario
+			var userIdClaim = jwtToken?.Claims.FirstOrDefault(c => c.Type == "idExterno");
 			var userId = userIdClaim?.Value;
 			lock (_userTokens)
 			if (userId == null || !_userTokens.ContainsKey(userId) || _userTokens[userId] != token)
