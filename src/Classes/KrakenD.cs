@@ -13,6 +13,7 @@ namespace DraleTo.Classes
 	public static class KrakenD
 	{
 		private static string Host => Startup.Configuration["KrakenD:Host"];
+		private static readonly HttpMessageHandler Handler = new SocketsHttpHandler();
 
 		/// <summary>
 		/// crea un nuevo request para krakend <br />
@@ -46,18 +47,18 @@ namespace DraleTo.Classes
 
 		public static async Task<string> Send(HttpRequestMessage requestMessage)
 		{
-			HttpClient client = new HttpClient();
+			using HttpClient client = new HttpClient(Handler, false);
 			client.Timeout = new System.TimeSpan(0, 0, 120);
-			var response = await client.SendAsync(requestMessage);
+			using var response = await client.SendAsync(requestMessage);
 			var result = await response.Content.ReadAsStringAsync();
 			return result;
 		}
 
 		public static async Task<string> Send(HttpRequestMessage requestMessage, ControllerBase controller)
 		{
-			HttpClient client = new HttpClient();
+			using HttpClient client = new HttpClient(Handler, false);
 			client.Timeout = new System.TimeSpan(0, 0, 120);
-			var response = await client.SendAsync(requestMessage);
+			using var response = await client.SendAsync(requestMessage);
 
 			if (!response.IsSuccessStatusCode)
 			{

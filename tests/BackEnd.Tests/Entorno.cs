@@ -13,6 +13,7 @@ public sealed class Entorno : IDisposable
 	readonly Process krakenD;
 	readonly WebApplicationFactory<Program> fabrica;
 	public HttpClient Cliente { get; }
+	public int PuertoKrakenD { get; }
 
 	public Entorno()
 	{
@@ -26,6 +27,7 @@ public sealed class Entorno : IDisposable
 		};
 		krakenD.BeginOutputReadLine();
 		var host = direccion.Task.WaitAsync(TimeSpan.FromMinutes(1)).Result + "/";
+		PuertoKrakenD = new Uri(host).Port;
 		fabrica = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.ConfigureAppConfiguration((_, c) =>
 			c.AddInMemoryCollection(new Dictionary<string, string?> { ["KrakenD:Host"] = host })));
 		Cliente = fabrica.CreateClient();

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -33,6 +34,10 @@ public class TrabajosTests(Entorno entorno) : IClassFixture<Entorno>
 		Assert.Equal(HttpStatusCode.OK, estado);
 		return JsonNode.Parse(texto)!["token"]!.GetValue<string>();
 	}
+
+	// Puertos locales de las conexiones TCP abiertas hacia el stand-in de KrakenD
+	List<int> ConexionesAKrakenD() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+		.Where(c => c.RemoteEndPoint.Port == entorno.PuertoKrakenD).Select(c => c.LocalEndPoint.Port).ToList();
 
 	static IEnumerable<string> Textos(JsonNode lista, string campo) => lista.AsArray().Select(n => n![campo]!.ToString());
 
@@ -175,6 +180,9 @@ public class TrabajosTests(Entorno entorno) : IClassFixture<Entorno>
 		var token = await Login();
 		Assert.Equal(["Inicio", "Tarea", "Fin"], Textos(await Abm(Get, "getNodeTypes", token), "nombre"));
 		Assert.Equal(["Secuencia", "Condición"], Textos(await Abm(Get, "getConectionTypes", token), "nombre"));
+		var antes = ConexionesAKrakenD();
+		for (var i = 0; i < 5; i++) await Abm(Get, "getNodeTypes", token);
+		Assert.True(ConexionesAKrakenD().Except(antes).Count() <= 1, "cada pedido a KrakenD abre una conexion nueva");
 	}
 
 	[Fact]
