@@ -61,6 +61,7 @@ public class TrabajosTests(Entorno entorno) : IClassFixture<Entorno>
 		Assert.Equal(HttpStatusCode.OK, estado);
 		var nuevo = JsonNode.Parse(texto)!["token"]!.GetValue<string>();
 		await Abm(Get, "getNodeTypes", nuevo);
+		Assert.Equal(HttpStatusCode.OK, (await Llamar(Post, "api/Account/ReLogin", nuevo)).estado);
 		Assert.Equal((HttpStatusCode.Unauthorized, "Sesión invalidada."), await Llamar(Get, "api/Abm/getNodeTypes", token));
 	}
 
